@@ -146,7 +146,7 @@ internal static class AirTouchServiceHost
 
         var vault = new VaultStore(dataDir);
         var license = new LicenseManager(dataDir, vault.Config.PcId);
-        var cert = new CertManager(dataDir, useMachineStore: !localMode);
+        var cert = new CertManager(dataDir, useMachineKeySet: !localMode);
         var unlockPipe = new UnlockPipeServer(localMode);
         var tlsServer = new TlsProtocolServer(vault, cert, unlockPipe, license);
         var btServer = new BluetoothRfcommServer(tlsServer, msg => Log(dataDir, msg));

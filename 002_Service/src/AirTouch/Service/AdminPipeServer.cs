@@ -39,12 +39,20 @@ public sealed class AdminPipeServer
     {
         while (!ct.IsCancellationRequested)
         {
-            var pipeSec = new PipeSecurity();
-            pipeSec.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
-            pipeSec.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
-            pipeSec.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.InteractiveSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+            // Pipe ACLs exist on Windows only; elsewhere the same pipe is made without one.
+            PipeSecurity? pipeSec = null;
+            if (OperatingSystem.IsWindows())
+            {
+                pipeSec = new PipeSecurity();
+                pipeSec.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
+                pipeSec.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
+                pipeSec.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.InteractiveSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+            }
 
-            using var pipe = NamedPipeServerStreamAcl.Create(
+            using var pipe = pipeSec is null
+                ? new NamedPipeServerStream("AirTouch_Admin_IPC", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096)
+                : NamedPipeServerStreamAcl.Create(
                 "AirTouch_Admin_IPC",
                 PipeDirection.InOut,
                 NamedPipeServerStream.MaxAllowedServerInstances,

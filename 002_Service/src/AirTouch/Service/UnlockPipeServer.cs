@@ -97,6 +97,11 @@ public sealed class UnlockPipeServer
 
     private NamedPipeServerStream CreatePipeInstance()
     {
+        // Pipe ACLs exist on Windows only; elsewhere the same pipe is made without one.
+        if (!OperatingSystem.IsWindows())
+            return new NamedPipeServerStream(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+                PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096);
+
         var security = new PipeSecurity();
 
         // SYSTEM: Full control
@@ -175,7 +180,7 @@ public sealed class UnlockPipeServer
         var msg = new UnlockIpcMessage(
             "DISPATCH_UNLOCK",
             cred.Domain, cred.Username, cred.Password,
-            LogonType: "UNLOCK_OR_LOGON");
+            Scenario: "UNLOCK_OR_LOGON");
 
         var anySucceeded = false;
         // ToArray takes a snapshot so entries can be removed while iterating.
