@@ -70,7 +70,9 @@ public sealed class BluetoothRfcommServer
 
     private async Task RunRoundAsync(CancellationToken ct)
     {
-        BluetoothListener listener;
+        BluetoothListener? listener = null;
+        string? error = null;
+        var context = SynchronizationContext.Current;
         try
         {
             var radio = BluetoothRadio.Default ?? throw new InvalidOperationException("no Bluetooth radio");
@@ -80,9 +82,22 @@ public sealed class BluetoothRfcommServer
         }
         catch (Exception ex)
         {
+            listener?.Dispose();
+            listener = null;
+            error = (ex.InnerException ?? ex).Message;
+        }
+        finally
+        {
+            // 32feet's blocking helper can leave its own SynchronizationContext on this thread when
+            // it fails, which would strand every later await here; put the caller's back.
+            SynchronizationContext.SetSynchronizationContext(context);
+        }
+
+        if (listener is null)
+        {
             IsAvailable = false;
             BluetoothMac = null;
-            StatusText = "Bluetooth unavailable: " + (ex.InnerException ?? ex).Message;
+            StatusText = "Bluetooth unavailable: " + error;
             if (!_loggedUnavailable) _log("[Bluetooth] " + StatusText);
             _loggedUnavailable = true;
             await WaitUntilCancelledAsync(ct);
