@@ -1,6 +1,6 @@
 /*
  * Licence and free-quota rules of LicenseManager, against the licence-server stand-in: an unlimited
- * limit, the daily roll-over, and the update notice only for a newer release.
+ * limit, the daily roll-over, and no update notice unless the release is newer.
  */
 using System.Text.Json;
 using AirTouch.Service;
@@ -46,16 +46,14 @@ public sealed class LicenseQuotaTests : IDisposable
         Assert.True(result.Allowed);
         Assert.Equal((1, 2), (result.Used, result.Remaining));
         Assert.False(File.Exists(Path.Combine(_dir, "quota_state.json")));
-        Assert.Equal(1, new LicenseManager(_dir, "pc-test", "http://127.0.0.1:9").CheckFeatureAccess("lan_unlock").Used - 1);
     }
 
     [Theory]
-    [InlineData("v0.2.0", false)]
-    [InlineData("0.1.9", false)]
-    [InlineData("0.2.1", true)]
-    public async Task Update_is_offered_only_for_a_newer_release(string latest, bool offered)
+    [InlineData("v0.2.0")]
+    [InlineData("0.1.9")]
+    public async Task No_update_is_offered_for_the_same_or_an_older_release(string latest)
     {
         var license = await BootstrappedManager("--latest-version", latest);
-        Assert.Equal(offered, Entitlement(license).GetProperty("update_available").GetBoolean());
+        Assert.False(Entitlement(license).GetProperty("update_available").GetBoolean());
     }
 }

@@ -84,7 +84,8 @@ public class PhoneProtocolTests(ServiceHost host)
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         using var phone = await host.Phone();
 
-        Assert.Equal(ErrorCodes.InvalidPairToken, Code(await phone.PairAsync(qr with { VerifyCode = "000000" == qr.VerifyCode ? "111111" : "000000" }, "d1", key)));
+        var wrongCode = qr.VerifyCode == "000000" ? "000001" : "000000";
+        Assert.Equal(ErrorCodes.InvalidPairToken, Code(await phone.PairAsync(qr with { VerifyCode = wrongCode }, "d1", key)));
         Assert.Equal(ErrorCodes.InvalidPairToken, Code(await phone.PairAsync(qr with { PairToken = "WRONG" }, "d1", key)));
         Assert.True((await phone.PairAsync(qr, "d1", key)).GetProperty("ok").GetBoolean());
         Assert.Equal(ErrorCodes.InvalidPairToken, Code(await phone.PairAsync(qr, "d2", key)));

@@ -58,7 +58,6 @@ public static class LocalizationManager
         {
             Source = new Uri($"pack://application:,,,/src/Localization/Strings.{table}.xaml", UriKind.Absolute)
         };
-        CultureInfo.CurrentUICulture = _culture;
 
         if (persist)
         {
