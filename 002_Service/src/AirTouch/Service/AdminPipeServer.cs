@@ -37,6 +37,9 @@ public sealed class AdminPipeServer
 
     public async Task RunAsync(CancellationToken ct)
     {
+        // Off Windows the pipe name exists only while a server instance is open; this idle one keeps it between requests.
+        using var keepName = OperatingSystem.IsWindows() ? null : new NamedPipeServerStream("AirTouch_Admin_IPC", PipeDirection.InOut,
+            NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         while (!ct.IsCancellationRequested)
         {
             // Pipe ACLs exist on Windows only; elsewhere the same pipe is made without one.
