@@ -990,8 +990,12 @@ public partial class MainWindow : Window
             Grid.SetColumn(rm, 1);
             rm.Click += async (_, _) =>
             {
-                var resp = await AdminPipeClient.SendAsync("REMOVE_DEVICE", new { device_id = id });
-                ShowToast(resp.Ok ? Tf("Str_ToastUnbindOk", name) : T("Str_ToastUnbindFail"));
+                try
+                {
+                    var resp = await AdminPipeClient.SendAsync("REMOVE_DEVICE", new { device_id = id });
+                    ShowToast(resp.Ok ? Tf("Str_ToastUnbindOk", name) : T("Str_ToastUnbindFail"));
+                }
+                catch { ShowToast(T("Str_ToastUnbindFail")); }
                 await RefreshStatusAsync();
             };
 

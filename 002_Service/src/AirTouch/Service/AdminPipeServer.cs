@@ -11,7 +11,8 @@ namespace AirTouch.Service;
 /// SYSTEM service creates `AirTouch_Admin_IPC` pipe; GUI sends admin commands, gets Vault state back.
 ///
 /// The pipe ACL grants full control to LocalSystem / BuiltinAdministrators and
-/// read/write access to interactive users.
+/// read/write access to interactive users; a request is served only when the client runs as an
+/// elevated administrator.
 /// </summary>
 public sealed class AdminPipeServer
 {
@@ -69,12 +70,24 @@ public sealed class AdminPipeServer
                 if (json == null) continue;
 
                 var req  = JsonSerializer.Deserialize<AdminRequest>(json, ProtocolJson.Options);
-                var resp = await HandleAsync(req, ct);
+                var resp = IsCallerAdministrator(pipe) ? await HandleAsync(req, ct) : new AdminResponse(false, "Access denied", null);
                 await FrameCodec.WriteFrameAsync(pipe, resp, ct);
             }
             catch (OperationCanceledException) { break; }
             catch (Exception ex) { Console.WriteLine("[AdminPipe] Error: " + ex.Message); }
         }
+    }
+
+    /// <summary>
+    /// True when the connected client's token is in the local Administrators group (elevated).
+    /// Windows tokens exist on Windows only; elsewhere the check is skipped.
+    /// </summary>
+    private static bool IsCallerAdministrator(NamedPipeServerStream pipe)
+    {
+        if (!OperatingSystem.IsWindows()) return true;
+        var isAdmin = false;
+        pipe.RunAsClient(() => isAdmin = new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator));
+        return isAdmin;
     }
 
     private async Task<AdminResponse> HandleAsync(AdminRequest? req, CancellationToken ct)
