@@ -39,7 +39,7 @@ public sealed class AdminPipeServer
     public async Task RunAsync(CancellationToken ct)
     {
         // Off Windows the pipe name exists only while a server instance is open; this idle one keeps it between requests.
-        using var keepName = OperatingSystem.IsWindows() ? null : new NamedPipeServerStream("AirTouch_Admin_IPC", PipeDirection.InOut,
+        using var keepName = OperatingSystem.IsWindows() ? null : new NamedPipeServerStream(AirTouchConstants.AdminPipeName, PipeDirection.InOut,
             NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         while (!ct.IsCancellationRequested)
         {
@@ -54,10 +54,10 @@ public sealed class AdminPipeServer
             }
 
             using var pipe = pipeSec is null
-                ? new NamedPipeServerStream("AirTouch_Admin_IPC", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+                ? new NamedPipeServerStream(AirTouchConstants.AdminPipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
                     PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096)
                 : NamedPipeServerStreamAcl.Create(
-                "AirTouch_Admin_IPC",
+                AirTouchConstants.AdminPipeName,
                 PipeDirection.InOut,
                 NamedPipeServerStream.MaxAllowedServerInstances,
                 PipeTransmissionMode.Byte, PipeOptions.Asynchronous,

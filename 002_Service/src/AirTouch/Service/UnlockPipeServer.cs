@@ -22,7 +22,7 @@ namespace AirTouch.Service;
 /// </summary>
 public sealed class UnlockPipeServer
 {
-    private const string PipeName = "AirTouch_Unlock_IPC";
+    private const string PipeName = AirTouchConstants.UnlockPipeName;
     /// <summary>
     /// Entries are removed with TryRemove, so when several paths notice the same dead client, only
     /// the one that wins the removal disposes it (the monitor's finally disposes regardless).

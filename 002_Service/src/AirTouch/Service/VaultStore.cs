@@ -27,7 +27,7 @@ public record StoredCredential(string Domain, string Username, string Password);
 public sealed class ServiceConfig
 {
     public string PcId { get; set; } = Guid.NewGuid().ToString();
-    public int Port { get; set; } = 49200;
+    public int Port { get; set; } = AirTouchConstants.DefaultPort;
     public bool AllowColdLogon { get; set; } = true;
     public List<PairedDeviceRecord> Devices { get; set; } = new();
 }
