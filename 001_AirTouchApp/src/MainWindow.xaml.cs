@@ -46,7 +46,7 @@ public partial class MainWindow : Window
     private bool _isUpdatingLanguageSelector;
 
     // Pro purchase and release download URLs; the service may override them.
-    private string _proWebUrl = "https://vendor.example/pro";
+    private string _proWebUrl = AirTouchConstants.ProWebUrl;
     private string _updateDownloadUrl = "https://vendor.example";
 
     // 完整激活码（UI 只显示脱敏版，但将码保存在内存供用户复制到其他电脑启用）
@@ -1049,7 +1049,7 @@ public partial class MainWindow : Window
             var payloadJson = JsonSerializer.Serialize(response.Data, ProtocolJson.Options);
             using var json = JsonDocument.Parse(payloadJson);
             var verify = json.RootElement.TryGetProperty("verify_code", out var vc) ? vc.GetString() ?? "000000" : "000000";
-            var port = json.RootElement.TryGetProperty("port", out var portEl) ? portEl.GetInt32() : 49200;
+            var port = json.RootElement.TryGetProperty("port", out var portEl) ? portEl.GetInt32() : AirTouchConstants.DefaultPort;
             var ip = json.RootElement.TryGetProperty("ips", out var ips) && ips.GetArrayLength() > 0
                 ? ips[0].GetString() ?? "127.0.0.1"
                 : "127.0.0.1";
